@@ -24,3 +24,4 @@ public sealed record PageRule(double X1,double Y1,double X2,double Y2,double Thi
 public sealed record PageFill(double X,double Y,double Width,double Height,byte R,byte G,byte B);
 public sealed class PageData{public int Number{get;set;}public double Width{get;set;}public double Height{get;set;}public bool UsedOcr{get;set;}public bool OriginalOnlyConfirmed{get;set;}public bool NeedsOcr{get;set;}public string? ReviewNote{get;set;}public List<TextSegment> Segments{get;set;}=[];public List<PageRule> Rules{get;set;}=[];public List<PageFill> Fills{get;set;}=[];public bool Complete=>Segments.Count==0?OriginalOnlyConfirmed:Segments.All(s=>s.Translation!=null||s.KeepOriginal);public int ReviewCount=>Segments.Count(s=>!s.KeepOriginal&&(s.Warnings.Count>0||s.LayoutWarning!=null));}
 public record JobProgress(int Page,int Completed,int Total,string Message);
+public sealed record PdfSummary(int Pages,long Bytes);

@@ -354,7 +354,7 @@ public partial class MainWindow : Window
                 await job.RunAsync(project, range.First, range.Last, translator, Progress(), token);
                 await DisplayPageAsync(range.First, false, token);
                 var counts = await project.GetCountsAsync();
-                StatusText.Text = $"Seçilen aralık tamamlandı. Projede {counts.Pages} sayfa hazır, {counts.Review} satır kontrol bekliyor.";
+                StatusText.Text = $"Seçilen aralık tamamlandı. Projede {counts.Finished} sayfa hazır, {counts.Review} satır kontrol bekliyor.";
             });
         });
     }
@@ -424,7 +424,7 @@ public partial class MainWindow : Window
                 string folder = Path.Combine(settings.Root, "PrintJobs", DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N").Substring(0, 6));
                 var progress = Progress();
                 var pdf = await Task.Run(() => composer.ExportAsync(project, first, last, folder, progress, token), token);
-                var paginator = new PdfPrintPaginator(pdf, layout.PageSize, layout.Printable, token, (page, total) =>
+                var paginator = new PdfPrintPaginator(pdf, layout.Page, layout.Area, token, (page, total) =>
                     progress.Report(new JobProgress(first + page - 1, page, total, $"Yazıcıya gönderiliyor · {page} / {total} sayfa")));
                 queue.CurrentJobSettings.Description = $"Britelix - {project.Info.Name} - Türkçe {first}-{last}";
                 var writer = PrintQueue.CreateXpsDocumentWriter(queue);
@@ -483,7 +483,8 @@ public partial class MainWindow : Window
             await JsonFiles.WriteAtomicAsync(Path.Combine(project.Folder, "edit-history", DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fffffff") + "-" + currentPage.Number + "-" + selected.Id + ".json"), selected, token);
             selected.Translation = null; selected.ManuallyEdited = false; selected.KeepOriginal = false; selected.TranslationRevision = -1; selected.Warnings = [];
             using (project.AcquireWriteLock()) await project.SavePageAsync(currentPage, token);
-            using var translator = CreateTranslator(project.Info.Settings.Provider, settings.Key, settings.Saved.Translation.Region);
+            ITextTranslator translator = CreateTranslator(project.Info.Settings.Provider, settings.Key, settings.Saved.Translation.Region);
+            using var lifetime = translator as IDisposable;
             await job.RunAsync(project, currentNumber, currentNumber, translator, Progress(), token);
             await DisplayPageAsync(currentNumber, false, token);
             StatusText.Text = "Seçili satır yeniden çevrildi. Önceki metin proje geçmişinde saklandı.";
