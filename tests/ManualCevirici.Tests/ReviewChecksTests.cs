@@ -1,0 +1,45 @@
+using ManualCevirici.Core;
+
+namespace ManualCevirici.Tests;
+
+public class ReviewChecksTests
+{
+    private static readonly TranslationSettings Settings = new() { SourceLanguage = "en", TechnicalLanguageVersion = 1 };
+
+    [Fact]
+    public void ValidateTranslationWarnsOnChangedValuesAndEmptyText()
+    {
+        const string changed = "Sayı, birim veya parça kodu farklı. Orijinalle karşılaştırın.";
+        Assert.Empty(TranslationJob.ValidateTranslation(Settings, "Disconnect connector CN1.", "CN1 konnektörünü ayırın."));
+        Assert.Contains(changed, TranslationJob.ValidateTranslation(Settings, "Disconnect connector CN1.", "CN2 konnektörünü ayırın."));
+        Assert.Contains(changed, TranslationJob.ValidateTranslation(Settings, "Pressure is 34.3 MPa.", "Basınç 34.8 MPa."));
+        Assert.Contains(changed, TranslationJob.ValidateTranslation(Settings, "Supply 24 V.", "24 A besleyin."));
+        Assert.Contains("Çeviri boş.", TranslationJob.ValidateTranslation(Settings, "Supply 24 V.", " "));
+    }
+
+    [Fact]
+    public async Task AnOlderWarnedSegmentIsSentAgainButAManuallyEditedOneIsNot()
+    {
+        const string warned = "The pump delivers 12 L/min at idle speed.", edited = "The valve opens at 34.3 MPa during travel.";
+        var store = await TestPdf.ProjectAsync(TestPdf.Write(TestPdf.Lines(80, warned, "", edited)));
+        var job = new TranslationJob(new PdfExtractor(), new WindowsOcr(new PdfRenderer("")), new PdfComposer());
+        var page = await job.EnsurePageAsync(store, 1, CancellationToken.None);
+        foreach (var segment in page.Segments)
+        {
+            segment.Translation = "eski çeviri";
+            segment.TranslationRevision = 1;
+            segment.Warnings = ["Sayı, birim veya parça kodu farklı. Orijinalle karşılaştırın."];
+            segment.ManuallyEdited = segment.Source == edited;
+        }
+        await store.SavePageAsync(page);
+
+        using (var translator = new OfflineTranslator(AppContext.BaseDirectory))
+            await job.RunAsync(store, 1, 1, translator, null, CancellationToken.None);
+
+        page = await store.LoadPageAsync(1);
+        var again = page.Segments.Single(s => s.Source == warned);
+        Assert.Equal(warned, again.Translation);
+        Assert.Equal(TranslationJob.CurrentRevision, again.TranslationRevision);
+        Assert.Equal("eski çeviri", page.Segments.Single(s => s.Source == edited).Translation);
+    }
+}
