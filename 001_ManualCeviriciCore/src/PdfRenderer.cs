@@ -15,7 +15,7 @@ public sealed class PdfRenderer
     public PdfRenderer(string assetsFolder) { }
 
     /// <summary>
-    /// The page is rendered every time and moved over the previous image, so a PDF that was
+    /// The page is rendered every time and written over the previous image, so a PDF that was
     /// written again (the Turkish preview) never shows an older picture.
     /// </summary>
     public async Task<string> RenderAsync(string pdf, int page, string folder, CancellationToken token, int size)
@@ -23,13 +23,7 @@ public sealed class PdfRenderer
         var raster = await Task.Run(() => RenderPage(pdf, page, size, token), token);
         Directory.CreateDirectory(folder);
         var path = Path.Combine(folder, $"{page:D6}.png");
-        var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        try
-        {
-            PngWriter.WriteBgra(temporary, raster.Width, raster.Height, raster.Bgra);
-            File.Move(temporary, path, true);
-        }
-        finally { if (File.Exists(temporary)) File.Delete(temporary); }
+        PngWriter.WriteBgra(path, raster.Width, raster.Height, raster.Bgra);
         return path;
     }
 

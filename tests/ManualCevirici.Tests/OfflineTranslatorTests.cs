@@ -6,12 +6,18 @@ public class OfflineTranslatorTests
 {
     private const string RuleBased = "Disconnect connector CN1.";
     private const string ModelLine = "The pump delivers 12 L/min at idle speed.";
-    private const string CustomTermLine = "The temperature sensor reads 12 V.";
+    private const string CustomTermLine = "The travel alarm sounds at 12 V.";
 
     private static readonly TranslationJob Job = new(new PdfExtractor(), new WindowsOcr(new PdfRenderer("")), new PdfComposer());
 
-    private static Task<ProjectStore> ProjectAsync() => TestPdf.ProjectAsync(TestPdf.Write(
-        TestPdf.Lines(80, RuleBased, "", ModelLine, "", CustomTermLine), TestPdf.Lines(80, ModelLine)));
+    /// <summary>A project whose glossary has one custom term, which keeps its line off the original-text path.</summary>
+    private static Task<ProjectStore> ProjectAsync()
+    {
+        var settings = TestPdf.English();
+        settings.Glossary.Add(new GlossaryEntry { Source = "travel alarm", Target = "yürüyüş alarmı" });
+        return TestPdf.ProjectAsync(TestPdf.Write(
+            TestPdf.Lines(80, RuleBased, "", ModelLine, "", CustomTermLine), TestPdf.Lines(80, ModelLine)), settings);
+    }
 
     [Fact]
     public async Task RunTranslatesByRulesThenThroughTheEngineThenFromTheCache()
@@ -30,7 +36,7 @@ public class OfflineTranslatorTests
         Assert.Equal(ModelLine, model.Translation);
         Assert.Empty(model.Warnings);
         Assert.Equal(TranslationJob.CurrentRevision, model.TranslationRevision);
-        Assert.Contains("sıcaklık sensörü", page.Segments.Single(s => s.Source == CustomTermLine).Translation);
+        Assert.Contains("yürüyüş alarmı", page.Segments.Single(s => s.Source == CustomTermLine).Translation);
         Assert.True(page.Complete);
         Assert.Equal(ModelLine, (await store.LoadPageAsync(2)).Segments.Single().Translation);
     }
