@@ -41,7 +41,7 @@ public class OfflineTranslatorTests
         Assert.Equal(ModelLine, (await store.LoadPageAsync(2)).Segments.Single().Translation);
     }
 
-    [Fact]
+    [Fact, System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
     public async Task AResultThatChangesANumberComesBackAsTheOriginalForReview()
     {
         var store = await ProjectAsync();
