@@ -42,4 +42,26 @@ public class ReviewChecksTests
         Assert.Equal(TranslationJob.CurrentRevision, again.TranslationRevision);
         Assert.Equal("eski çeviri", page.Segments.Single(s => s.Source == edited).Translation);
     }
+
+    [Fact]
+    public async Task RetryingASelectedLineKeepsTheOldTextAndSkipsTheCache()
+    {
+        const string line = "The pump delivers 12 L/min at idle speed.";
+        var store = await TestPdf.ProjectAsync(TestPdf.Write(TestPdf.Lines(80, line)));
+        var job = new TranslationJob(new PdfExtractor(), new WindowsOcr(new PdfRenderer("")), new PdfComposer());
+        using (var translator = new OfflineTranslator(AppContext.BaseDirectory))
+            await job.RunAsync(store, 1, 1, translator, null, CancellationToken.None);
+        var page = await store.LoadPageAsync(1);
+        var selected = page.Segments.Single();
+
+        // As MainWindow.RetrySelected does it.
+        await JsonFiles.WriteAtomicAsync(Path.Combine(store.Folder, "edit-history", "retry-1-1.json"), selected);
+        selected.Translation = null; selected.TranslationRevision = -1; selected.Warnings = [];
+        await store.SavePageAsync(page);
+        using var missing = new OfflineTranslator(TestPdf.Folder());
+        var error = await Assert.ThrowsAsync<FileNotFoundException>(() => job.RunAsync(store, 1, 1, missing, null, CancellationToken.None));
+
+        Assert.StartsWith("Yerel çeviri motoru bulunamadı", error.Message);
+        Assert.Equal(line, (await JsonFiles.ReadAsync<TextSegment>(Path.Combine(store.Folder, "edit-history", "retry-1-1.json"))).Translation);
+    }
 }
