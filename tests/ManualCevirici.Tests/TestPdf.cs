@@ -40,7 +40,7 @@ public static class TestPdf
             gfx.DrawString(lines[i], Font(), XBrushes.Black, new XPoint(60, top + i * 16));
     };
 
-    public static TranslationSettings English(string provider = "offline") => new() { Provider = provider, SourceLanguage = "en" };
+    public static TranslationSettings English() => new() { Provider = "offline", SourceLanguage = "en" };
 
     public static Task<ProjectStore> ProjectAsync(string pdf, TranslationSettings? settings = null) =>
         ProjectStore.CreateAsync(pdf, Folder(), settings ?? English(), false, CancellationToken.None);
