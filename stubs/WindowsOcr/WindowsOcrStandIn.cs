@@ -29,7 +29,7 @@ namespace Windows.Storage
 {
     using Windows.Storage.Streams;
 
-    public enum FileAccessMode { Read, ReadWrite }
+    public enum FileAccessMode { Read }
 
     public sealed class StorageFile
     {
