@@ -126,7 +126,7 @@ public sealed class PdfComposer
                 continue;
             }
             gfx.Save(); var mask = new XRect(Math.Max(0, s.X - 1), Math.Max(0, s.Y - 2), s.Width + 2, s.Height + Math.Max(5, s.FontSize * .4) + 2);
-            gfx.IntersectClip(mask); gfx.DrawRectangle(XBrushes.White, mask);
+            gfx.IntersectClip(mask); gfx.DrawRectangle(Background(mask, data), mask);
             foreach (var line in font.Lines)
                 gfx.DrawString(line.Text, font.Font, XBrushes.Black, new XRect(line.X, line.Y, line.Width, line.Height), XStringFormats.TopLeft);
             gfx.Restore();

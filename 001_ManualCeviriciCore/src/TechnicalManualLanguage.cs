@@ -192,7 +192,7 @@ public static class TechnicalManualLanguage
         if (symbol.Success)
             local = symbol.Groups["prefix"].Value + symbol.Groups["state"].Value.ToUpperInvariant() +
                 (symbol.Groups["state"].Value.Equals("OFF", StringComparison.OrdinalIgnoreCase) ? " (KAPALI) konumu" : " (AÇIK) konumu");
-        if (NounPhrase(body, glossary) is { } noun) local = noun + period;
+        if (local is null && NounPhrase(body, glossary) is { } noun) local = noun + period;
         if (local is null && Action(body, glossary) is { } action)
             local = action + ".";
         var order = Match(body, @"^(?<action>.+) (?<time>before|after) (?<verb>removing|disconnecting|installing|replacing|checking|adjusting|loosening) (?:the )?(?<object>.+)$");

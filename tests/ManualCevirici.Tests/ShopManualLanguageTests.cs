@@ -18,7 +18,8 @@ public class ShopManualLanguageTests
             ("Disconnect the wiring harness.", "Kablo demetini ayırın."),
             ("Check the resistance of the temperature sensor.", "Sıcaklık sensörünün direncini kontrol edin."),
             ("Release the hydraulic pressure before removing the hose.", "Hortumu sökmeden önce hidrolik basıncı tahliye edin."),
-            ("Defective engine controller", "Arızalı motor kontrolörü")
+            ("Defective engine controller", "Arızalı motor kontrolörü"),
+            ("OFF position", "OFF (KAPALI) konumu")
         })
         {
             Assert.True(TechnicalManualLanguage.TryTranslate(source, settings.Glossary, out var translated), source);
