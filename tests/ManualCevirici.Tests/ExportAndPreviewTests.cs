@@ -5,7 +5,7 @@ namespace ManualCevirici.Tests;
 
 public class ExportAndPreviewTests
 {
-    private static readonly TranslationJob Job = new(new PdfExtractor(), new WindowsOcr(new PdfRenderer("")), new PdfComposer());
+    private static readonly TranslationJob Job = TestPdf.Job();
 
     /// <summary>Page 1 translated, with its second line kept as the original; page 2 not read yet.</summary>
     private static async Task<ProjectStore> TranslatedProjectAsync()

@@ -8,7 +8,7 @@ public class OfflineTranslatorTests
     private const string ModelLine = "The pump delivers 12 L/min at idle speed.";
     private const string CustomTermLine = "The travel alarm sounds at 12 V.";
 
-    private static readonly TranslationJob Job = new(new PdfExtractor(), new WindowsOcr(new PdfRenderer("")), new PdfComposer());
+    private static readonly TranslationJob Job = TestPdf.Job();
 
     /// <summary>A project whose glossary has one custom term, which keeps its line off the original-text path.</summary>
     private static Task<ProjectStore> ProjectAsync()

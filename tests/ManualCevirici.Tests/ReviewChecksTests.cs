@@ -22,7 +22,7 @@ public class ReviewChecksTests
     {
         const string warned = "The pump delivers 12 L/min at idle speed.", edited = "The valve opens at 34.3 MPa during travel.";
         var store = await TestPdf.ProjectAsync(TestPdf.Write(TestPdf.Lines(80, warned, "", edited)));
-        var job = new TranslationJob(new PdfExtractor(), new WindowsOcr(new PdfRenderer("")), new PdfComposer());
+        var job = TestPdf.Job();
         var page = await job.EnsurePageAsync(store, 1, CancellationToken.None);
         foreach (var segment in page.Segments)
         {
@@ -48,7 +48,7 @@ public class ReviewChecksTests
     {
         const string line = "The pump delivers 12 L/min at idle speed.";
         var store = await TestPdf.ProjectAsync(TestPdf.Write(TestPdf.Lines(80, line)));
-        var job = new TranslationJob(new PdfExtractor(), new WindowsOcr(new PdfRenderer("")), new PdfComposer());
+        var job = TestPdf.Job();
         using (var translator = new OfflineTranslator(AppContext.BaseDirectory))
             await job.RunAsync(store, 1, 1, translator, null, CancellationToken.None);
         var page = await store.LoadPageAsync(1);

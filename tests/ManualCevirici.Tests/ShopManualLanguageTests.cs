@@ -50,7 +50,7 @@ public class ShopManualLanguageTests
     {
         var sample = Path.Combine(AppContext.BaseDirectory, "assets", "Ornek_Teknik_Manual.pdf");
         var store = await ProjectStore.CreateAsync(sample, TestPdf.Folder(), TestPdf.English(), true, CancellationToken.None);
-        var job = new TranslationJob(new PdfExtractor(), new WindowsOcr(new PdfRenderer("")), new PdfComposer());
+        var job = TestPdf.Job();
 
         var page = await job.EnsurePageAsync(store, 1, CancellationToken.None);
 

@@ -40,6 +40,10 @@ public static class TestPdf
             gfx.DrawString(lines[i], Font(), XBrushes.Black, new XPoint(60, top + i * 16));
     };
 
+    /// <summary>The translation job, joined as MainWindow joins it.</summary>
+    public static TranslationJob Job() =>
+        new(new PdfExtractor(), new WindowsOcr(new PdfRenderer(Path.Combine(AppContext.BaseDirectory, "assets"))), new PdfComposer());
+
     public static TranslationSettings English() => new() { Provider = "offline", SourceLanguage = "en" };
 
     public static Task<ProjectStore> ProjectAsync(string pdf, TranslationSettings? settings = null) =>

@@ -23,15 +23,12 @@ public class WindowsOcrTests
         return await TestPdf.ProjectAsync(scanned, settings);
     }
 
-    private static TranslationJob Job() =>
-        new(new PdfExtractor(), new WindowsOcr(new PdfRenderer(AppContext.BaseDirectory)), new PdfComposer());
-
     [Fact]
     public async Task ScannedPageIsReadWithOcr()
     {
         var store = await ScannedProjectAsync("en");
 
-        var page = await Job().EnsurePageAsync(store, 1, CancellationToken.None);
+        var page = await TestPdf.Job().EnsurePageAsync(store, 1, CancellationToken.None);
 
         Assert.True(page.UsedOcr);
         Assert.Contains("OCR", page.ReviewNote);
@@ -48,7 +45,7 @@ public class WindowsOcrTests
     {
         var store = await ScannedProjectAsync("la");
 
-        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => Job().EnsurePageAsync(store, 1, CancellationToken.None));
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => TestPdf.Job().EnsurePageAsync(store, 1, CancellationToken.None));
 
         var saved = await store.LoadPageAsync(1);
         Assert.Equal("Yazı tanıma tamamlanamadı: " + error.Message, saved.ReviewNote);
