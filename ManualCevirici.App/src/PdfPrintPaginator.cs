@@ -13,7 +13,7 @@ using ManualCevirici.Core;
 
 namespace ManualCevirici.App;
 public sealed class PdfPrintPaginator:DocumentPaginator{
- readonly List<(string P,int S,int C)> parts=new();readonly CancellationToken token;readonly Action<int,int>? progress;Size pageSize;Rect printableArea;
+ readonly List<(string File,int Start,int Count)> parts=new();readonly CancellationToken token;readonly Action<int,int>? progress;Size pageSize;Rect printableArea;
  /// <summary>
  /// Empty input, or a paper size or usable area that is zero or negative, is rejected before any
  /// file is read.
@@ -30,7 +30,7 @@ public sealed class PdfPrintPaginator:DocumentPaginator{
  public override DocumentPage GetPage(int pageNumber){token.ThrowIfCancellationRequested();if(pageNumber<0||pageNumber>=PageCount)return DocumentPage.Missing;
   // The longer side sets the resolution: 1056 units gives ceiling(1056/96*300)=3300, which lies
   // inside the 1000–4500 clamp. The page number within the file is passed one-based.
-  var part=parts.First(p=>pageNumber>=p.S&&pageNumber<p.S+p.C);int dpi=Math.Clamp((int)Math.Ceiling(Math.Max(pageSize.Width,pageSize.Height)/96*300),1000,4500);PdfRaster r=PdfRenderer.RenderPage(part.P,pageNumber-part.S+1,dpi,token);var image=BitmapSource.Create(r.Width,r.Height,96,96,PixelFormats.Bgra32,null,r.Bgra,r.Width*4);image.Freeze();
+  var part=parts.First(p=>pageNumber>=p.Start&&pageNumber<p.Start+p.Count);int dpi=Math.Clamp((int)Math.Ceiling(Math.Max(pageSize.Width,pageSize.Height)/96*300),1000,4500);PdfRaster r=PdfRenderer.RenderPage(part.File,pageNumber-part.Start+1,dpi,token);var image=BitmapSource.Create(r.Width,r.Height,96,96,PixelFormats.Bgra32,null,r.Bgra,r.Width*4);image.Freeze();
   Rect target=Fit(new Size(r.Width,r.Height),printableArea);var visual=new DrawingVisual();using(DrawingContext c=visual.RenderOpen()){c.DrawRectangle(Brushes.White,null,new Rect(pageSize));c.DrawImage(image,target);}
   progress?.Invoke(pageNumber+1,PageCount);return new DocumentPage(visual,pageSize,new Rect(pageSize),target);}
  /// <summary>

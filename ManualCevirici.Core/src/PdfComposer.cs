@@ -46,9 +46,9 @@ public sealed class PdfComposer
             if (segment.SourceLines.Count <= 1 && gfx.MeasureString(segment.Translation, font).Width <= segment.Width + .2)
                 return new(font, new[] { new PositionedText(segment.Translation, segment.X, segment.Y - 1, segment.Width, leading) });
             if (segment.SourceLines.Count <= 1) continue;
-            var l = Wrap(gfx, segment.Translation, font, segment.Width);
-            if (l != null && l.Count * leading <= segment.Height + Math.Max(5, segment.FontSize * .4) + 1)
-                return new(font, l.Select((text, i) => new PositionedText(text, segment.X, segment.Y - 1 + i * leading, segment.Width, leading)).ToList());
+            var wrapped = Wrap(gfx, segment.Translation, font, segment.Width);
+            if (wrapped != null && wrapped.Count * leading <= segment.Height + Math.Max(5, segment.FontSize * .4) + 1)
+                return new(font, wrapped.Select((text, i) => new PositionedText(text, segment.X, segment.Y - 1 + i * leading, segment.Width, leading)).ToList());
         }
         return null;
     }
@@ -73,8 +73,8 @@ public sealed class PdfComposer
 
     private static XBrush Background(XRect box, PageData data)
     {
-        var r = data.Fills.LastOrDefault(f => new XRect(f.X, f.Y, f.Width, f.Height).Contains(box));
-        return r == null ? XBrushes.White : new XSolidBrush(XColor.FromArgb(r.R, r.G, r.B));
+        var fill = data.Fills.LastOrDefault(f => new XRect(f.X, f.Y, f.Width, f.Height).Contains(box));
+        return fill == null ? XBrushes.White : new XSolidBrush(XColor.FromArgb(fill.R, fill.G, fill.B));
     }
 
     private static List<string>? Wrap(XGraphics gfx, string text, XFont font, double width)
@@ -105,7 +105,7 @@ public sealed class PdfComposer
         foreach (var s in data.Segments)
         {
             if (s.KeepOriginal || s.Translation == null || s.Translation == s.Source || s.Warnings.Count > 0 || s.LayoutWarning != null) continue;
-            if (FitText(gfx, s, data) is not { } font) continue; // Yayınlama/dışa aktarım denetimi bunu önceden bildirir.
+            if (FitText(gfx, s, data) is not { } layout) continue; // Yayınlama/dışa aktarım denetimi bunu önceden bildirir.
             if (s.PreserveLinePositions && s.SourceLines.Count > 0)
             {
                 for (var i = 0; i < s.SourceLines.Count; i++)
@@ -117,18 +117,18 @@ public sealed class PdfComposer
                     if (cover.Width <= 0 || cover.Height <= 0) continue;
                     gfx.Save(); gfx.IntersectClip(cover); gfx.DrawRectangle(Background(cover, data), cover); gfx.Restore();
                 }
-                foreach (var line in font.Lines)
+                foreach (var line in layout.Lines)
                 {
                     gfx.Save(); gfx.IntersectClip(SafeBox(new XRect(line.X, line.Y, line.Width, line.Height), data));
-                    gfx.DrawString(line.Text, font.Font, XBrushes.Black, new XRect(line.X, line.Y, line.Width, line.Height), XStringFormats.TopLeft);
+                    gfx.DrawString(line.Text, layout.Font, XBrushes.Black, new XRect(line.X, line.Y, line.Width, line.Height), XStringFormats.TopLeft);
                     gfx.Restore();
                 }
                 continue;
             }
             gfx.Save(); var mask = new XRect(Math.Max(0, s.X - 1), Math.Max(0, s.Y - 2), s.Width + 2, s.Height + Math.Max(5, s.FontSize * .4) + 2);
             gfx.IntersectClip(mask); gfx.DrawRectangle(Background(mask, data), mask);
-            foreach (var line in font.Lines)
-                gfx.DrawString(line.Text, font.Font, XBrushes.Black, new XRect(line.X, line.Y, line.Width, line.Height), XStringFormats.TopLeft);
+            foreach (var line in layout.Lines)
+                gfx.DrawString(line.Text, layout.Font, XBrushes.Black, new XRect(line.X, line.Y, line.Width, line.Height), XStringFormats.TopLeft);
             gfx.Restore();
         }
     }

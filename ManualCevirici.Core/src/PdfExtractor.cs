@@ -31,7 +31,7 @@ public sealed class PdfExtractor
             foreach (var line in block.TextLines)
             {
                 var fontSize = Math.Clamp(line.Words.SelectMany(w => w.Letters).Select(l => l.FontSize).DefaultIfEmpty(10).Average(), 7, 28);
-                var wordGaps = new List<List<Word>> { new() };
+                var cells = new List<List<Word>> { new() };
                 Word? previous = null;
                 foreach (var word in line.Words.OrderBy(w => w.BoundingBox.Left))
                 {
@@ -45,13 +45,13 @@ public sealed class PdfExtractor
                         if (word.BoundingBox.Left - previous.BoundingBox.Right > Math.Max(20, fontSize * 2.5) ||
                             ruleBetweenWords)
                         {
-                            wordGaps.Add(new());
+                            cells.Add(new());
                         }
                     }
-                    wordGaps[^1].Add(word);
+                    cells[^1].Add(word);
                     previous = word;
                 }
-                foreach (var wordGap in wordGaps.Where(c => c.Count > 0))
+                foreach (var cell in cells.Where(c => c.Count > 0))
                 {
                 var bounds = line.BoundingBox;
                 // When paragraphs are grouped, use only the ink bounds for
@@ -59,12 +59,12 @@ public sealed class PdfExtractor
                 // spacing or previous-cell edges; merging that box into the
                 // translated flow makes a PDF cell appear to start/end at the
                 // edge of neighbouring cells (agent 409 instead of agent 4090).
-                var x0 = groupParagraphs ? wordGap.Min(w => w.BoundingBox.Left) : bounds.Left;
-                var x1 = groupParagraphs ? wordGap.Max(w => w.BoundingBox.Right) : bounds.Right;
-                var topY = groupParagraphs ? wordGap.Max(w => w.BoundingBox.Top) : bounds.Top;
-                var bottomY = groupParagraphs ? wordGap.Min(w => w.BoundingBox.Bottom) : bounds.Bottom;
+                var x0 = groupParagraphs ? cell.Min(w => w.BoundingBox.Left) : bounds.Left;
+                var x1 = groupParagraphs ? cell.Max(w => w.BoundingBox.Right) : bounds.Right;
+                var topY = groupParagraphs ? cell.Max(w => w.BoundingBox.Top) : bounds.Top;
+                var bottomY = groupParagraphs ? cell.Min(w => w.BoundingBox.Bottom) : bounds.Bottom;
                 var source = groupParagraphs
-                    ? string.Join(" ", wordGap.Select(w => TechnicalManualLanguage.SeparateAttachedValue(w.Text)))
+                    ? string.Join(" ", cell.Select(w => TechnicalManualLanguage.SeparateAttachedValue(w.Text)))
                     : line.Text;
                 var segment = new TextSegment
                 {
@@ -95,7 +95,7 @@ public sealed class PdfExtractor
                 }
                 try
                 {
-                    var colors = wordGap.SelectMany(w => w.Letters).Select(l => l.Color.ToRGBValues()).ToArray();
+                    var colors = cell.SelectMany(w => w.Letters).Select(l => l.Color.ToRGBValues()).ToArray();
                     if (colors.Length > 0 && colors.Average(c => (c.Item1 + c.Item2 + c.Item3) / 3) > 0.65)
                     {
                         segment.LayoutWarning = "Açık renkli metin / renkli zemin. PDF üzerinde orijinal korunur.";
@@ -105,7 +105,7 @@ public sealed class PdfExtractor
                 {
                     segment.LayoutWarning = "Metin rengi çözülemedi; PDF üzerinde orijinal korunur.";
                 }
-                lines.Add(new ParagraphFlow.Line(segment, blockIndex, wordGaps.Count > 1));
+                lines.Add(new ParagraphFlow.Line(segment, blockIndex, cells.Count > 1));
                 }
             }
         }

@@ -115,9 +115,9 @@ public static class TechnicalManualLanguage
     {
         var action = Match(source, @"^(?<negative>Do not )?(?<verb>Disconnect|Remove|Install|Replace|Check|Examine|Release|Loosen|Adjust) (?:the )?(?<object>.+?)[.]?$");
         if (!action.Success || ObjectPhrase(action.Groups["object"].Value, glossary) is not { } obj) return null;
-        var source_object = action.Groups["object"].Value;
+        var sourceObject = action.Groups["object"].Value;
         if (action.Groups["verb"].Value.Equals("release", StringComparison.OrdinalIgnoreCase) &&
-            !Regex.IsMatch(source_object, @"\b(?:pressure|brake)\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)) return null;
+            !Regex.IsMatch(sourceObject, @"\b(?:pressure|brake)\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)) return null;
         var negative = action.Groups["negative"].Success;
         string verb = action.Groups["verb"].Value.ToLowerInvariant() switch
         {
@@ -126,7 +126,7 @@ public static class TechnicalManualLanguage
             "install" => negative ? "takmayın" : "takın",
             "replace" => negative ? "değiştirmeyin" : "değiştirin",
             "examine" or "check" => negative ? "kontrol etmeyin" : "kontrol edin",
-            "release" => Regex.IsMatch(source_object, @"\bpressure\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant) ? negative ? "tahliye etmeyin" : "tahliye edin" : negative ? "serbest bırakmayın" : "serbest bırakın",
+            "release" => Regex.IsMatch(sourceObject, @"\bpressure\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant) ? negative ? "tahliye etmeyin" : "tahliye edin" : negative ? "serbest bırakmayın" : "serbest bırakın",
             "loosen" => negative ? "gevşetmeyin" : "gevşetin",
             "adjust" => negative ? "ayarlamayın" : "ayarlayın",
             _ => throw new InvalidOperationException()
@@ -214,8 +214,8 @@ public static class TechnicalManualLanguage
                 local = count + " arıza kodunun tamamı (" + string.Join(", ", codes.Slice(0, codes.Count - 1)) + " ve " + codes[^1] + ") görüntüleniyorsa:";
         }
         string Gender(Match match, string group) => match.Groups[group].Value.Equals("female", StringComparison.OrdinalIgnoreCase) ? "dişi" : "erkek";
-        if (local is null && Match(text, @"^Defective (?<part>[^.;]+)\.?$") is { Success: true } same)
-            if (NounPhrase(same.Groups["part"].Value, glossary) is { } part) local = "Arızalı " + part + period;
+        if (local is null && Match(text, @"^Defective (?<part>[^.;]+)\.?$") is { Success: true } defective)
+            if (NounPhrase(defective.Groups["part"].Value, glossary) is { } part) local = "Arızalı " + part + period;
         if (Match(text, @"^Open circuit in wiring harness \((?<circuit>[^)]+)\)\.?$") is { Success: true } circuit)
             if (NounPhrase(circuit.Groups["circuit"].Value, glossary) is { } signal) local = "Kablo demetinde açık devre (" + signal + ")" + period;
         if (Match(text, @"^Failure Code (?<code>\[[A-Z0-9-]+\])$") is { Success: true } code)
@@ -286,15 +286,15 @@ public static class TechnicalManualLanguage
         foreach (var symbol in new[] { "Ω", "kΩ", "MΩ", "°C", "°F", "N·m" })
             if (Regex.Matches(source, Regex.Escape(symbol)).Count != Regex.Matches(translation, Regex.Escape(symbol)).Count)
                 notes.Add("Ölçüm sembolü değişmiş: " + symbol);
-        foreach (var _tok in new[] { "OFF", "ON" })
+        foreach (var mark in new[] { "OFF", "ON" })
         {
-            var sourceCount = Regex.Matches(source, @"\b" + _tok + @"\b").Count;
-            if (sourceCount > 0 && (source.Trim() == _tok || Regex.IsMatch(source, @"\b" + _tok + @"\s+(?:position|state|mode)\b|\b(?:position|switch|to|turned)\s+(?:is\s+)?" + _tok + @"\b")) && sourceCount != Regex.Matches(translation, @"\b" + _tok + @"\b").Count)
-                notes.Add("Panel işareti veya teknik kimlik değişmiş: " + _tok);
+            var sourceCount = Regex.Matches(source, @"\b" + mark + @"\b").Count;
+            if (sourceCount > 0 && (source.Trim() == mark || Regex.IsMatch(source, @"\b" + mark + @"\s+(?:position|state|mode)\b|\b(?:position|switch|to|turned)\s+(?:is\s+)?" + mark + @"\b")) && sourceCount != Regex.Matches(translation, @"\b" + mark + @"\b").Count)
+                notes.Add("Panel işareti veya teknik kimlik değişmiş: " + mark);
         }
-        foreach (var _tok in new[] { "CAN", "SCR", "KDPF", "DEF", "KOMTRAX", "NOX1", "NOX2" })
-            if (Regex.Matches(source, @"\b" + _tok + @"\b").Count != Regex.Matches(translation, @"\b" + _tok + @"\b").Count)
-                notes.Add("Panel işareti veya teknik kimlik değişmiş: " + _tok);
+        foreach (var mark in new[] { "CAN", "SCR", "KDPF", "DEF", "KOMTRAX", "NOX1", "NOX2" })
+            if (Regex.Matches(source, @"\b" + mark + @"\b").Count != Regex.Matches(translation, @"\b" + mark + @"\b").Count)
+                notes.Add("Panel işareti veya teknik kimlik değişmiş: " + mark);
         return notes;
     }
     private static readonly Dictionary<string, string> TableLabels = new(StringComparer.OrdinalIgnoreCase)
