@@ -191,7 +191,7 @@ public partial class MainWindow : Window
         currentPage = null;
         UpdateProviderStatus();
         LastPage.Text = FirstPage.Text = CurrentPageBox.Text = "1";
-        bool olderLanguage = value.Info.Settings.SourceLanguage == "en" && value.Info.Settings.TechnicalLanguageVersion < 1;
+        bool olderLanguage = value.Info.Settings.SourceLanguage == "en" && value.Info.Settings.TechnicalLanguageVersion < TechnicalManualLanguage.Version;
         RebuildTextButton.Visibility = value.Info.Settings.TextFlowVersion < 4 || olderLanguage
             ? Visibility.Visible : Visibility.Collapsed;
         RebuildTextButton.Content = olderLanguage ? "Shop manual diliyle yeni proje" : "Metin düzenini güncelleyerek yeni proje";
@@ -494,7 +494,7 @@ public partial class MainWindow : Window
     private void SelectContextRow(object s, MouseButtonEventArgs e)
     {
         // Select the row under the click before opening its context menu.
-        for (DependencyObject? visual = e.OriginalSource as DependencyObject; visual is not null; visual = visual is System.Windows.Media.Visual or System.Windows.Media.Media3D.Visual3D ? System.Windows.Media.VisualTreeHelper.GetParent(visual) : System.Windows.LogicalTreeHelper.GetParent(visual))
+        for (DependencyObject? visual = e.OriginalSource as DependencyObject; visual is not null; visual = visual is Visual or System.Windows.Media.Media3D.Visual3D ? VisualTreeHelper.GetParent(visual) : LogicalTreeHelper.GetParent(visual))
             if (visual is DataGridRow row) { SegmentsGrid.SelectedItem = row.Item; return; }
     }
 

@@ -53,7 +53,7 @@ public static class PageStructure
 
             void AddRule(PdfPoint from, PdfPoint to)
             {
-                var rule = new PageRule(from.X, page.Height - from.Y, to.X, page.Height - to.Y, (double)path.LineWidth);
+                var rule = new PageRule(from.X, page.Height - from.Y, to.X, page.Height - to.Y, path.LineWidth);
                 if (rule.Horizontal != rule.Vertical) data.Rules.Add(rule);
             }
         }

@@ -25,7 +25,7 @@ public sealed class ProjectStore
         // Keep a deep copy: the UI can keep mutating the glossary while work is running.
         settings = JsonSerializer.Deserialize<TranslationSettings>(JsonSerializer.Serialize(settings))!;
         settings.TextFlowVersion = 4;
-        const int CurrentTechnicalLanguageVersion = 1;
+        const int CurrentTechnicalLanguageVersion = TechnicalManualLanguage.Version;
         settings.TechnicalLanguageVersion = settings.SourceLanguage == "en"
             ? CurrentTechnicalLanguageVersion : 0;
         if (settings.TechnicalLanguageVersion > 0)

@@ -35,7 +35,7 @@ public static class TextProtection
     {
         source = SeparateMeasurements(source);
         string remainder = Measurements.Replace(Tokens.Replace(source, ""), "");
-        return Tokens.IsMatch(source) && System.Text.RegularExpressions.Regex.IsMatch(remainder, @"^[\s()\[\]*,.:±x×+−%/\-]*$");
+        return Tokens.IsMatch(source) && Regex.IsMatch(remainder, @"^[\s()\[\]*,.:±x×+−%/\-]*$");
     }
 
     /// <summary>
@@ -45,15 +45,15 @@ public static class TextProtection
     /// </summary>
     private static string ComparableToken(string value)
     {
-        if (System.Text.RegularExpressions.Regex.IsMatch(value, @"^[A-Za-z]{1,12}[-/]?\d"))
+        if (Regex.IsMatch(value, @"^[A-Za-z]{1,12}[-/]?\d"))
         {
             value = value.TrimEnd('.');
         }
-        if (System.Text.RegularExpressions.Regex.IsMatch(value, @"^\d+(?:st|nd|rd|th)$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
+        if (Regex.IsMatch(value, @"^\d+(?:st|nd|rd|th)$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
         {
-            return System.Text.RegularExpressions.Regex.Replace(value, "(?:st|nd|rd|th)$", "", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+            return Regex.Replace(value, "(?:st|nd|rd|th)$", "", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         }
-        if (System.Text.RegularExpressions.Regex.IsMatch(value, @"^[+−-]?\d+[.,]\d{1,2}$"))
+        if (Regex.IsMatch(value, @"^[+−-]?\d+[.,]\d{1,2}$"))
         {
             return value.Replace(',', '.');
         }
